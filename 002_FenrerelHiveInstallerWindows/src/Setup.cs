@@ -269,7 +269,7 @@ internal sealed class UninstallEngine
         _product = product;
         _payload = payload;
         _log = log;
-        _helper = new InstallEngine(product, payload, log, bundledOnly: true);
+        _helper = new InstallEngine(product, payload, log, silent: true);
     }
 
     /// <summary>

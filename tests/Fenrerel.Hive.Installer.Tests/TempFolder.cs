@@ -1,0 +1,39 @@
+using Fenrerel.Hive.Installer.Windows;
+
+namespace Fenrerel.Hive.Installer.Tests;
+
+/// <summary>A temporary folder for one test, with the product and payload the tests install.</summary>
+internal sealed class TempFolder : IDisposable
+{
+    public string Path { get; } = Directory.CreateTempSubdirectory("hive-setup-test-").FullName;
+
+    public string Make(string name, params (string Name, string Text)[] files)
+    {
+        var dir = System.IO.Path.Combine(Path, name);
+        Directory.CreateDirectory(dir);
+        foreach (var (file, text) in files)
+        {
+            File.WriteAllText(System.IO.Path.Combine(dir, file), text);
+        }
+        return dir;
+    }
+
+    public Payload Payload(string version, params (string Name, string Text)[] files)
+    {
+        var archive = System.IO.Path.Combine(Path, "payload.tar.br");
+        PayloadArchive.Create(Make("payload-source", files), archive, version);
+        return new Payload(() => File.OpenRead(archive));
+    }
+
+    public static ProductDefinition Product(params string[] keepOnUpgrade) => new()
+    {
+        AppId = "{A536E22D-D00A-4FEF-A717-05E2FDC20F9A}",
+        ProductName = "Hive Test",
+        Publisher = "Fenrerel GmbH",
+        InstallFolder = @"Fenrerel\Hive Test",
+        MainExecutable = "app.exe",
+        KeepOnUpgrade = keepOnUpgrade,
+    };
+
+    public void Dispose() => Directory.Delete(Path, recursive: true);
+}
