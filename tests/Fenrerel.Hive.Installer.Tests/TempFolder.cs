@@ -27,7 +27,7 @@ internal sealed class TempFolder : IDisposable
 
     public static ProductDefinition Product(params string[] keepOnUpgrade) => new()
     {
-        AppId = "{A536E22D-D00A-4FEF-A717-05E2FDC20F9A}",
+        AppId = "{6F1C2B9E-3D4A-4E5F-9A8B-7C6D5E4F3A2B}",
         ProductName = "Hive Test",
         Publisher = "Fenrerel GmbH",
         InstallFolder = @"Fenrerel\Hive Test",
