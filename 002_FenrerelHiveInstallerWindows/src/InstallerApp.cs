@@ -17,7 +17,7 @@ public static class InstallerApp
         var options = SetupOptions.Parse(args);
         using var log = new SetupLog(options.LogPath ?? (options.LogRequested ? SetupLog.DefaultPath() : null));
         log.Info($"Setup of {product.ProductName} started: " + string.Join(' ', args.Select(a =>
-            a.TrimStart('/', '-').StartsWith("SVCPASSWORD", StringComparison.OrdinalIgnoreCase) ? "/SVCPASSWORD=********" : a)));
+            a.Trim().TrimStart('/', '-').StartsWith("SVCPASSWORD", StringComparison.OrdinalIgnoreCase) ? "/SVCPASSWORD=********" : a)));
         foreach (var ignored in options.Ignored)
         {
             log.Warn("Not used from the command line: " + ignored);
