@@ -370,7 +370,7 @@ internal sealed class UninstallEngine
         }
     }
 
-    private void RemoveService(string dir, ServiceDefinition service)
+    internal void RemoveService(string dir, ServiceDefinition service)
     {
         if (!File.Exists(Path.Combine(dir, service.Executable)))
         {
