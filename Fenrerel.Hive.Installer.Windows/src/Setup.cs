@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.IO;
-using System.ServiceProcess;
 using System.Text;
-using Microsoft.Win32;
 
 namespace Fenrerel.Hive.Installer.Windows;
 
@@ -301,7 +299,7 @@ internal sealed class UninstallEngine
             var dir = Path.Combine(Path.GetTempPath(), TempPrefix + Guid.NewGuid().ToString("N")[..8]);
             Directory.CreateDirectory(dir);
             // A unique folder name so two uninstall runs never share a copy being deleted.
-            var copy = Path.Combine(dir, $"{Path.GetFileName(Environment.ProcessPath)}");
+            var copy = Path.Combine(dir, Path.GetFileName(Environment.ProcessPath)!);
             File.Copy(Environment.ProcessPath!, copy);
             var start = new ProcessStartInfo(copy)
             {
